@@ -194,6 +194,7 @@ namespace FistVR
         public int CamBurst;
         private int m_fireSelectorMode;
         private bool m_isSafetyEngaged;
+        // Set by the add-ons in src/ through reflection.
         private bool m_isSlideLockMechanismEngaged;
 
         public int FireSelectorModeIndex { get { return m_fireSelectorMode; } }
