@@ -7,6 +7,8 @@ using UnityEngine;
 public static class Game
 {
     public static FVRFireArmRound Round;
+    // The loudness of the last sound the AI heard.
+    public static float Heard;
 
     public static void NewScene()
     {
@@ -14,6 +16,7 @@ public static class Game
         GM.CurrentPlayerBody = new GameObject("Player").AddComponent<FVRPlayerBody>();
         GM.CurrentPlayerBody.PlayerEntities = new[] { new GameObject("PlayerEntity").AddComponent<AIEntity>() };
         GM.CurrentSceneSettings = new GameObject("SceneSettings").AddComponent<FVRSceneSettings>();
+        GM.CurrentSceneSettings.PerceiveableSoundHeard += (loudness, range, pos, iff, source) => Heard = loudness;
         Round = new GameObject("Round").AddComponent<FVRFireArmRound>();
         Round.TailClassSuppressed = FVRTailSoundClass.Pistol;
     }
@@ -56,6 +59,23 @@ public static class Game
         setUp(suppressor);
         go.SetActive(true);
         return suppressor;
+    }
+
+    // A SuppressorShotStates or BaffleSuppressor with 3 states, ShotsPerState 2, StartVolume 0.2,
+    // MaxVolume 1 and ShotsToMax 4, then whatever setUp changes.
+    public static dynamic BuildShotStates(Type type, Action<dynamic> setUp = null)
+    {
+        Action<dynamic> all = d =>
+        {
+            d.ShotStates = States((Component)d, 3);
+            d.ShotsPerState = 2;
+            d.ShotsToMax = 4;
+            if (setUp != null)
+            {
+                setUp(d);
+            }
+        };
+        return type == typeof(BaffleSuppressor) ? (Suppressor)BuildSuppressor<BaffleSuppressor>(s => all(s)) : BuildSuppressor<SuppressorShotStates>(s => all(s));
     }
 
     public static List<GameObject> States(Component parent, int count)

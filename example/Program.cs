@@ -56,24 +56,18 @@ public static class Program
             FVRFirearmAudioSet set = Game.NewAudioSet(0.8f);
             Handgun gun = path == "gun-side override" ? Game.BuildGun<HookedHandgun>(set) : Game.BuildGun<Handgun>(set);
             gun.gameObject.SetActive(true);
-            float heard = 0f;
-            GM.CurrentSceneSettings.PerceiveableSoundHeard += (loudness, range, pos, iff, source) => heard = loudness;
-            List<GameObject> states = null;
-            dynamic suppressor = Game.BuildSuppressor<T>(s =>
+            dynamic suppressor = Game.BuildShotStates(typeof(T), d =>
             {
-                dynamic d = s;
-                d.ShotStates = states = Game.States(s, 3);
-                d.ShotsPerState = 2;
-                d.ShotsToMax = 4;
                 d.UseGunSideOverride = path == "gun-side override";
                 d.UseOnShotScaling = path == "on-shot scaling";
             });
+            List<GameObject> states = suppressor.ShotStates;
             Game.Attach(suppressor, gun);
             Console.WriteLine("  " + path + ":");
             for (int k = 1; k <= 6; k++)
             {
                 float volume = Game.Fire(gun).volume;
-                Console.WriteLine("    shot " + k + ": played at " + F(volume) + ", AI heard " + F(heard) + "; now state " + states.FindIndex(g => g.activeSelf) + ", multiplier " + F(suppressor.CurrentVolumeMultiplier));
+                Console.WriteLine("    shot " + k + ": played at " + F(volume) + ", AI heard " + F(Game.Heard) + "; now state " + states.FindIndex(g => g.activeSelf) + ", multiplier " + F(suppressor.CurrentVolumeMultiplier));
             }
             suppressor.ResetShots();
             Console.WriteLine("    ResetShots(): state " + states.FindIndex(g => g.activeSelf));

@@ -25,22 +25,6 @@ public class SuppressorTests
         return gun;
     }
 
-    // 3 states, ShotsPerState 2, StartVolume 0.2, MaxVolume 1, ShotsToMax 4.
-    private static dynamic ShotStates(Type type, Action<dynamic> setUp = null)
-    {
-        Action<dynamic> all = d =>
-        {
-            d.ShotStates = Game.States((Component)d, 3);
-            d.ShotsPerState = 2;
-            d.ShotsToMax = 4;
-            if (setUp != null)
-            {
-                setUp(d);
-            }
-        };
-        return type == typeof(BaffleSuppressor) ? (Suppressor)Game.BuildSuppressor<BaffleSuppressor>(s => all(s)) : Game.BuildSuppressor<SuppressorShotStates>(s => all(s));
-    }
-
     private static int ActiveState(dynamic suppressor)
     {
         var states = (System.Collections.Generic.List<GameObject>)suppressor.ShotStates;
@@ -91,7 +75,7 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void J2_J6_ShotStatesFollowTheCountAndGoBackToZero(Type type)
     {
-        dynamic s = ShotStates(type);
+        dynamic s = Game.BuildShotStates(type);
         Game.Attach(s, m_gun);
         int[] states = Enumerable.Range(0, 7).Select(_ => { Game.Fire(m_gun); return (int)ActiveState(s); }).ToArray();
         Assert.Equal(new[] { 0, 1, 1, 2, 2, 2, 2 }, states);
@@ -114,7 +98,7 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void J3_J7_ScalesItsCopyOfTheSetAndRestoresTheOriginal(Type type)
     {
-        dynamic s = ShotStates(type);
+        dynamic s = Game.BuildShotStates(type);
         Game.Attach(s, m_gun);
         Volumes(m_gun, 2);
 
@@ -148,16 +132,14 @@ public class SuppressorTests
         m_set.FTP.Kick_Shot = 0.5f;
         CountingDevice device = new GameObject("Device").AddComponent<CountingDevice>();
         device.AttachToMount(gun.MuzzlePos.GetComponent<FVRFireArmAttachmentMount>(), false);
-        dynamic s = ShotStates(type, d => d.UseGunSideOverride = true);
+        dynamic s = Game.BuildShotStates(type, d => d.UseGunSideOverride = true);
         Game.Attach(s, gun);
-        float heard = 0f;
-        GM.CurrentSceneSettings.PerceiveableSoundHeard += (loudness, range, pos, iff, source) => heard = loudness;
 
         Assert.Equal(new[] { 0.16 }, Volumes(gun, 1));
         gun.Fire(Game.Round, FVRSoundEnvironment.Outdoors);
         Assert.Equal(0.8f * 0.4f, Game.JustPlayed(m_set.Shots_Suppressed.Clips).volume, 3);
         Assert.Equal(0.4f, Game.JustPlayed(SM.GetTailSet(FVRTailSoundClass.Pistol, FVRSoundEnvironment.Outdoors).Clips).volume, 3);
-        Assert.Equal(40f * 0.4f, heard, 3);
+        Assert.Equal(40f * 0.4f, Game.Heard, 3);
         Assert.Equal(2, device.Shots);
         Assert.Equal(1, ActiveState(s));
         Assert.Equal(0.5f, gun.m_hand.LastKick);
@@ -169,15 +151,13 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void J5_J9_OnShotScalingScalesTheShotAndTailJustPlayed(Type type)
     {
-        dynamic s = ShotStates(type, d => d.UseOnShotScaling = true);
+        dynamic s = Game.BuildShotStates(type, d => d.UseOnShotScaling = true);
         Game.Attach(s, m_gun);
-        float heard = 0f;
-        GM.CurrentSceneSettings.PerceiveableSoundHeard += (loudness, range, pos, iff, source) => heard = loudness;
 
         Assert.Equal(new[] { 0.16, 0.32 }, Volumes(m_gun, 2));
         m_gun.PlayAudioGunShot(Game.Round, FVRSoundEnvironment.Outdoors, 1f);
         Assert.Equal(0.6f, Game.JustPlayed(SM.GetTailSet(FVRTailSoundClass.Pistol, FVRSoundEnvironment.Outdoors).Clips).volume, 3);
-        Assert.Equal(40f, heard);
+        Assert.Equal(40f, Game.Heard);
         Assert.Same(m_set, m_gun.AudioClipSet);
     }
 
@@ -192,7 +172,7 @@ public class SuppressorTests
         {
             Game.NewScene();
             Handgun gun = Gun<Handgun>(Game.NewAudioSet(0.8f));
-            dynamic s = ShotStates(type, d => { d.StartVolume = start; d.MaxVolume = max; d.ShotsToMax = shotsToMax; });
+            dynamic s = Game.BuildShotStates(type, d => { d.StartVolume = start; d.MaxVolume = max; d.ShotsToMax = shotsToMax; });
             Game.Attach(s, gun);
             Volumes(gun, shots);
             Assert.Equal(expected, (float)s.CurrentVolumeMultiplier, 3);
@@ -205,7 +185,7 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void ShotsPerStateZeroAdvancesEveryShot(Type type)
     {
-        dynamic s = ShotStates(type, d => d.ShotsPerState = 0);
+        dynamic s = Game.BuildShotStates(type, d => d.ShotsPerState = 0);
         Game.Attach(s, m_gun);
         Volumes(m_gun, 1);
         Assert.Equal(1, ActiveState(s));
@@ -216,8 +196,8 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void TryPlayShotDeclinesWhenOffOrUnsuppressed(Type type)
     {
-        dynamic on = ShotStates(type, d => d.UseGunSideOverride = true);
-        dynamic off = ShotStates(type);
+        dynamic on = Game.BuildShotStates(type, d => d.UseGunSideOverride = true);
+        dynamic off = Game.BuildShotStates(type);
         Assert.False(on.TryPlayShot(m_gun, null, null, Game.Round, FVRSoundEnvironment.Outdoors, 1f));
         HookedHandgun gun = Gun<HookedHandgun>(m_set);
         Game.Attach(off, gun);
@@ -230,7 +210,7 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void OnShotScalingLeavesOldDistantAndOtherSourcesAlone(Type type)
     {
-        dynamic s = ShotStates(type, d => d.UseOnShotScaling = true);
+        dynamic s = Game.BuildShotStates(type, d => d.UseOnShotScaling = true);
         Game.Attach(s, m_gun);
         SM.AudioSourcePool pool = new SM.AudioSourcePool();
         AudioSource old = pool.PlayClipVolumePitchOverride(m_set.Shots_Suppressed, new Vector3(0f, 0f, 0f), new Vector2(1f, 1f), 1f, null);
@@ -247,7 +227,7 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void ScaleLoudnessOffKeepsTheAiLoudness(Type type)
     {
-        dynamic s = ShotStates(type, d => d.ScaleLoudness = false);
+        dynamic s = Game.BuildShotStates(type, d => d.ScaleLoudness = false);
         Game.Attach(s, m_gun);
         Volumes(m_gun, 2);
         Assert.Equal(40f, m_gun.AudioClipSet.Loudness_Suppressed);
@@ -259,7 +239,7 @@ public class SuppressorTests
     [InlineData(typeof(BaffleSuppressor))]
     public void UnbindLeavesASetThatSomethingElseAssigned(Type type)
     {
-        dynamic s = ShotStates(type);
+        dynamic s = Game.BuildShotStates(type);
         Game.Attach(s, m_gun);
         FVRFirearmAudioSet replacement = Game.NewAudioSet(0.5f);
         m_gun.AudioClipSet = replacement;
