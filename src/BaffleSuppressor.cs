@@ -282,7 +282,8 @@ namespace FistVR
             }
 
             // Binds lazily when attach did not bind, for example when the component was disabled
-            // at that time or after OnDisable unbound it. Binding resets the count to 0.
+            // at that time or after OnDisable unbound it. With ResetOnDetach, binding resets the
+            // count to 0.
             if (UsesAudioSetClone && m_boundFirearm == null)
             {
                 BindToFirearm();
@@ -354,7 +355,7 @@ namespace FistVR
             {
                 Debug.Log("[BaffleSuppressor] BindToFirearm: firearm=" + (fa == null ? "NULL" : fa.name) + " audioSet=" + (fa != null && fa.AudioClipSet != null ? fa.AudioClipSet.name : "NULL"));
             }
-            // Rebinding the same gun is skipped, so its shot count is kept.
+            // Rebinding the gun that is still bound is skipped.
             if (fa == null || fa == m_boundFirearm)
             {
                 return;
@@ -376,8 +377,12 @@ namespace FistVR
             m_clonedSet = Object.Instantiate<FVRFirearmAudioSet>(m_originalSet);
             fa.AudioClipSet = m_clonedSet;
 
-            // A newly bound gun starts at state 0 and StartVolume.
-            m_shotsFired = 0;
+            // With ResetOnDetach, a newly bound gun starts at state 0 and StartVolume; without it
+            // the count carries over.
+            if (ResetOnDetach)
+            {
+                m_shotsFired = 0;
+            }
             ApplyState();
             ApplyVolume();
         }
@@ -427,8 +432,8 @@ namespace FistVR
 
         private void OnDisable()
         {
-            // The gun gets its original set back. The shot count stays until the next bind resets
-            // it.
+            // The gun gets its original set back. The shot count stays; with ResetOnDetach the
+            // next bind resets it.
             Unbind();
         }
 

@@ -363,8 +363,11 @@ namespace FistVR
             m_clonedSet = Instantiate(m_originalSet);
             fa.AudioClipSet = m_clonedSet;
 
-            // A new binding always starts the count at zero.
-            m_shotsFired = 0;
+            // With ResetOnDetach, a new binding starts the count at zero.
+            if (ResetOnDetach)
+            {
+                m_shotsFired = 0;
+            }
             ApplyState();
             ApplyVolume();
         }

@@ -93,6 +93,22 @@ public class SuppressorTests
         Assert.Equal(0, ActiveState(s));
     }
 
+    [Fact]
+    public void J6_WithoutResetOnDetachTheCountOutlastsDetachAndDisable()
+    {
+        BaffleSuppressor s = Game.BuildShotStates(typeof(BaffleSuppressor), d => d.ResetOnDetach = false);
+        Game.Attach(s, m_gun);
+        Volumes(m_gun, 3);
+        s.DetachFromMount();
+        Engine.RunFrame();
+        Game.Attach(s, m_gun);
+        Assert.Equal(1, ActiveState(s));
+        Assert.Equal(new[] { 0.64 }, Volumes(m_gun, 1));
+        s.enabled = false;
+        s.enabled = true;
+        Assert.Equal(new[] { 0.8 }, Volumes(m_gun, 1));
+    }
+
     [Theory]
     [InlineData(typeof(SuppressorShotStates))]
     [InlineData(typeof(BaffleSuppressor))]
