@@ -37,12 +37,12 @@ namespace FistVR
         }
         private void UpdateBaseGunSelector(int i)
         {
-            Handgun.FireSelectorMode fireSelectorMode = this.Modes[i];
-            this.Weapon.SetAnimatedComponent(this.SelctorSwitch, fireSelectorMode.SelectorPosition, this.InterpStyle, this.Axis);
+            Handgun.FireSelectorMode mode = this.Modes[i];
+            this.Weapon.SetAnimatedComponent(this.SelctorSwitch, mode.SelectorPosition, this.InterpStyle, this.Axis);
             // ModeIndexToSub must be a valid index into the gun's FireSelectorModes.
-            Handgun.FireSelectorMode fireSelectorMode2 = this.Weapon.FireSelectorModes[this.ModeIndexToSub];
-            fireSelectorMode2.ModeType = fireSelectorMode.ModeType;
-            fireSelectorMode2.BurstAmount = fireSelectorMode.BurstAmount;
+            Handgun.FireSelectorMode gunMode = this.Weapon.FireSelectorModes[this.ModeIndexToSub];
+            gunMode.ModeType = mode.ModeType;
+            gunMode.BurstAmount = mode.BurstAmount;
             this.Weapon.ResetCamBurst();
         }
     }
