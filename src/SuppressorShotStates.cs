@@ -100,11 +100,11 @@ namespace FistVR
 
             FVRFirearmAudioSet set = gun.AudioClipSet;
             float mult = ComputeRampMultiplier();
-            Vector3 userPosition = gun.transform.position;
+            Vector3 gunPos = gun.transform.position;
 
-            FVRTailSoundClass tailClass = default(FVRTailSoundClass);
-            AudioEvent shotSet = set.Shots_Suppressed;
-            poolShot.PlayClipVolumePitchOverride(shotSet, gun.GetMuzzle().position, shotSet.VolumeRange * mult, shotSet.PitchRange, null);
+            FVRTailSoundClass tailClass = FVRTailSoundClass.None;
+            AudioEvent shotEvent = set.Shots_Suppressed;
+            poolShot.PlayClipVolumePitchOverride(shotEvent, gun.GetMuzzle().position, shotEvent.VolumeRange * mult, shotEvent.PitchRange, null);
             if (gun.IsHeld && gun.m_hand != null)
             {
                 gun.m_hand.ForceTubeKick(set.FTP.Kick_Shot);
@@ -113,11 +113,11 @@ namespace FistVR
             if (set.UsesTail_Suppressed)
             {
                 tailClass = round.TailClassSuppressed;
-                AudioEvent ev = SM.GetTailSet(round.TailClassSuppressed, env);
+                AudioEvent tail = SM.GetTailSet(round.TailClassSuppressed, env);
                 // The tail also takes the caller's global loudness multiplier. Its pitch is a
                 // single value: the set's suppressed tail pitch mod times the event's minimum
                 // pitch.
-                poolTail.PlayClipVolumePitchOverride(ev, userPosition, ev.VolumeRange * globalLoudnessMultiplier * mult, set.TailPitchMod_Suppressed * ev.PitchRange.x, null);
+                poolTail.PlayClipVolumePitchOverride(tail, gunPos, tail.VolumeRange * globalLoudnessMultiplier * mult, set.TailPitchMod_Suppressed * tail.PitchRange.x, null);
             }
 
             float lm = ScaleLoudness ? mult : 1f;
@@ -126,7 +126,7 @@ namespace FistVR
             // The first argument is the loudness AI hears. The second is the travel distance,
             // scaled by the environment, halved and multiplied by the global multiplier. The ramp
             // applies to both only when ScaleLoudness is on.
-            GM.CurrentSceneSettings.OnPerceiveableSound(set.Loudness_Suppressed * lm, set.Loudness_Suppressed * dist * 0.5f * globalLoudnessMultiplier * lm, userPosition, iff, GM.CurrentPlayerBody.PlayerEntities[0]);
+            GM.CurrentSceneSettings.OnPerceiveableSound(set.Loudness_Suppressed * lm, set.Loudness_Suppressed * dist * 0.5f * globalLoudnessMultiplier * lm, gunPos, iff, GM.CurrentPlayerBody.PlayerEntities[0]);
 
             if (DebugLogging)
             {
@@ -309,8 +309,8 @@ namespace FistVR
 
             // ShotsPerState is treated as at least 1, so zero or a negative value cannot divide by
             // zero. With 5 per state, shot 12 gives state 2, clamped to the last entry.
-            int ppl = Mathf.Max(1, ShotsPerState);
-            int state = Mathf.Clamp(m_shotsFired / ppl, 0, ShotStates.Count - 1);
+            int per = Mathf.Max(1, ShotsPerState);
+            int state = Mathf.Clamp(m_shotsFired / per, 0, ShotStates.Count - 1);
             // SetActive only runs when the state changes. Setting m_curState to -1 forces a
             // refresh.
             if (state == m_curState)
