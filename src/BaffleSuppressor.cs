@@ -92,7 +92,7 @@ namespace FistVR
                 return 1f;
             }
             // ShotsToMax <= 0 gives full volume from the first shot.
-            float frac = ShotsToMax <= 0 ? 1f : Mathf.Clamp01((float)shots / (float)ShotsToMax);
+            float frac = ShotsToMax <= 0 ? 1f : Mathf.Clamp01((float)shots / ShotsToMax);
             // Example: StartVolume 0.2, MaxVolume 1, ShotsToMax 15, 6 shots: frac 0.4, volume 0.2
             // + 0.8 * 0.4 = 0.52.
             float volume = Mathf.Lerp(StartVolume, MaxVolume, frac);

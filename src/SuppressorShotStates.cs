@@ -77,7 +77,7 @@ namespace FistVR
             // Zero or negative ShotsToMax means the ramp is already at full from the first shot.
             // Otherwise t climbs linearly and stops at 1, so with 15 shots to max, 6 shots gives t
             // = 0.4.
-            float t = ShotsToMax <= 0 ? 1f : Mathf.Clamp01((float)shots / (float)ShotsToMax);
+            float t = ShotsToMax <= 0 ? 1f : Mathf.Clamp01((float)shots / ShotsToMax);
             float v = Mathf.Lerp(StartVolume, MaxVolume, t);
             // The result is relative to MaxVolume, so it multiplies the original volume instead of
             // replacing it. With StartVolume 0.2 and MaxVolume 1, it runs from 0.2 to 1. With

@@ -112,7 +112,7 @@ namespace FistVR
                 return;
             }
 
-            float t      = ShotsToMax <= 0 ? 1f : (float)m_shotsFired / (float)ShotsToMax;
+            float t      = ShotsToMax <= 0 ? 1f : (float)m_shotsFired / ShotsToMax;
             float volume = Mathf.Lerp(StartVolume, MaxVolume, t);
 
             // The volume is set as a fixed value and the set's original volume range is discarded.
