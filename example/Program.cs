@@ -10,8 +10,8 @@ public static class Program
     public static void Main()
     {
         RunVolumeRamp();
-        RunShotStates<SuppressorShotStates>("J2-J5");
-        RunShotStates<BaffleSuppressor>("J6-J9");
+        RunShotStates<SuppressorShotStates>();
+        RunShotStates<BaffleSuppressor>();
         RunSecondarySwitch();
         RunSlideLockAddon();
         RunSafetyToSlideLock();
@@ -32,7 +32,7 @@ public static class Program
         other.gameObject.SetActive(true);
         Game.Attach(Game.BuildSuppressor<Suppressor>(s => { }), other);
         SuppressorVolumeRamp ramp = Game.BuildSuppressor<SuppressorVolumeRamp>(s => { s.StartVolume = 0.2f; s.MaxVolume = 1f; s.ShotsToMax = 4; });
-        Console.WriteLine("J1 SuppressorVolumeRamp (StartVolume 0.2, MaxVolume 1, ShotsToMax 4)");
+        Console.WriteLine("SuppressorVolumeRamp (StartVolume 0.2, MaxVolume 1, ShotsToMax 4)");
         Game.Attach(ramp, gun);
         Console.WriteLine("  attached; the gun holds its own copy of the set: " + (gun.AudioClipSet != shared));
         for (int k = 1; k <= 6; k++)
@@ -47,9 +47,9 @@ public static class Program
         Console.WriteLine("  attached again, shot 1 plays at " + F(Game.Fire(gun).volume));
     }
 
-    private static void RunShotStates<T>(string jobs) where T : Suppressor, new()
+    private static void RunShotStates<T>() where T : Suppressor, new()
     {
-        Console.WriteLine(jobs + " " + typeof(T).Name + " (3 states, ShotsPerState 2, StartVolume 0.2, MaxVolume 1, ShotsToMax 4; the gun's suppressed shot at 0.80, AI loudness 40)");
+        Console.WriteLine(typeof(T).Name + " (3 states, ShotsPerState 2, StartVolume 0.2, MaxVolume 1, ShotsToMax 4; the gun's suppressed shot at 0.80, AI loudness 40)");
         foreach (string path in new[] { "audio-set copy", "gun-side override", "on-shot scaling" })
         {
             Game.NewScene();
@@ -98,7 +98,7 @@ public static class Program
         sw.Axis = FVRPhysicalObject.Axis.Z;
         sw.ModeIndexToSub = 1;
         sw.Modes = new[] { Mode(0f, Handgun.FireSelectorModeType.Single, 0), Mode(45f, Handgun.FireSelectorModeType.Burst, 2), Mode(90f, Handgun.FireSelectorModeType.FullAuto, 0) };
-        Console.WriteLine("J10 HandgunSecondarySwitch (Modes Single, Burst x2, FullAuto at 0, 45, 90 degrees; ModeIndexToSub 1)");
+        Console.WriteLine("HandgunSecondarySwitch (Modes Single, Burst x2, FullAuto at 0, 45, 90 degrees; ModeIndexToSub 1)");
         FVRViveHand hand = new GameObject("Hand").AddComponent<FVRViveHand>();
         gun.gameObject.SetActive(true);
         for (int press = 0; press <= 4; press++)
@@ -124,7 +124,7 @@ public static class Program
         HandgunSlideLockAddon addon = gun.gameObject.AddComponent<HandgunSlideLockAddon>();
         addon.LockedModeIndex = 2;
         gun.gameObject.SetActive(true);
-        Console.WriteLine("J11 HandgunSlideLockAddon (LockedModeIndex 2)");
+        Console.WriteLine("HandgunSlideLockAddon (LockedModeIndex 2)");
         Action<string> print = what => Console.WriteLine("  " + what + ": locked " + addon.IsSlideLocked + ", physics racking " + gun.CanPhysicsSlideRack + ", slide held " + gun.Slide.IsHeld + ", gun's slide-lock state " + gun.IsSLideLockMechanismEngaged);
         gun.Slide.CurPos = HandgunSlide.SlidePos.Rear;
         gun.ToggleFireSelector();
@@ -142,7 +142,7 @@ public static class Program
 
     private static void RunSafetyToSlideLock()
     {
-        Console.WriteLine("J12 SafetyToSlideLock");
+        Console.WriteLine("SafetyToSlideLock");
         foreach (bool withSelector in new[] { false, true })
         {
             Game.NewScene();

@@ -29,7 +29,7 @@ public class HandgunAddonTests
     }
 
     [Fact]
-    public void J10_EachPressStepsWrapsAndCopiesTheModeIntoTheGun()
+    public void EachPressStepsWrapsAndCopiesTheModeIntoTheGun()
     {
         Transform lever = Game.Child(m_gun.gameObject, "Switch");
         HandgunSecondarySwitch sw = lever.gameObject.AddComponent<HandgunSecondarySwitch>();
@@ -53,7 +53,7 @@ public class HandgunAddonTests
     }
 
     [Fact]
-    public void J11_LocksOnTheSelectedModeOnceTheSlideIsForwardAndReleases()
+    public void LocksOnTheSelectedModeOnceTheSlideIsForwardAndReleases()
     {
         HandgunSlideLockAddon addon = m_gun.gameObject.AddComponent<HandgunSlideLockAddon>();
         addon.LockedModeIndex = 1;
@@ -97,7 +97,7 @@ public class HandgunAddonTests
     }
 
     [Fact]
-    public void J12_SafetyPressesToggleTheSlideLockWithoutASelector()
+    public void SafetyPressesToggleTheSlideLockWithoutASelector()
     {
         m_gun.HasFireSelector = false;
         m_gun.gameObject.AddComponent<SafetyToSlideLock>();
@@ -118,7 +118,7 @@ public class HandgunAddonTests
     }
 
     [Fact]
-    public void J12_WithASelectorTheSlideLockFollowsTheSafeMode()
+    public void WithASelectorTheSlideLockFollowsTheSafeMode()
     {
         m_gun.gameObject.AddComponent<SafetyToSlideLock>();
         m_gun.gameObject.SetActive(true);

@@ -38,7 +38,7 @@ public class SuppressorTests
     }
 
     [Fact]
-    public void J1_RampsShotByShotOnItsOwnCopyAndRestoresOnDetach()
+    public void RampsShotByShotOnItsOwnCopyAndRestoresOnDetach()
     {
         Handgun other = Gun<Handgun>(m_set);
         Game.Attach(Game.BuildSuppressor<Suppressor>(s => { }), other);
@@ -56,7 +56,7 @@ public class SuppressorTests
     }
 
     [Fact]
-    public void J1_DisablingOrDestroyingGivesTheOriginalSetBackAndRestartsTheRamp()
+    public void DisablingOrDestroyingGivesTheOriginalSetBackAndRestartsTheRamp()
     {
         SuppressorVolumeRamp ramp = Game.BuildSuppressor<SuppressorVolumeRamp>(s => s.ShotsToMax = 4);
         Game.Attach(ramp, m_gun);
@@ -73,7 +73,7 @@ public class SuppressorTests
     [Theory]
     [InlineData(typeof(SuppressorShotStates))]
     [InlineData(typeof(BaffleSuppressor))]
-    public void J2_J6_ShotStatesFollowTheCountAndGoBackToZero(Type type)
+    public void ShotStatesFollowTheCountAndGoBackToZero(Type type)
     {
         dynamic s = Game.BuildShotStates(type);
         Game.Attach(s, m_gun);
@@ -94,7 +94,7 @@ public class SuppressorTests
     }
 
     [Fact]
-    public void J6_WithoutResetOnDetachTheCountOutlastsDetachAndDisable()
+    public void WithoutResetOnDetachTheCountOutlastsDetachAndDisable()
     {
         BaffleSuppressor s = Game.BuildShotStates(typeof(BaffleSuppressor), d => d.ResetOnDetach = false);
         Game.Attach(s, m_gun);
@@ -112,7 +112,7 @@ public class SuppressorTests
     [Theory]
     [InlineData(typeof(SuppressorShotStates))]
     [InlineData(typeof(BaffleSuppressor))]
-    public void J3_J7_ScalesItsCopyOfTheSetAndRestoresTheOriginal(Type type)
+    public void ScalesItsCopyOfTheSetAndRestoresTheOriginal(Type type)
     {
         dynamic s = Game.BuildShotStates(type);
         Game.Attach(s, m_gun);
@@ -141,7 +141,7 @@ public class SuppressorTests
     [Theory]
     [InlineData(typeof(SuppressorShotStates))]
     [InlineData(typeof(BaffleSuppressor))]
-    public void J4_J8_GunSideOverridePlaysTheShotAtTheRamp(Type type)
+    public void GunSideOverridePlaysTheShotAtTheRamp(Type type)
     {
         HookedHandgun gun = Gun<HookedHandgun>(m_set);
         gun.m_hand = new GameObject("Hand").AddComponent<FVRViveHand>();
@@ -165,7 +165,7 @@ public class SuppressorTests
     [Theory]
     [InlineData(typeof(SuppressorShotStates))]
     [InlineData(typeof(BaffleSuppressor))]
-    public void J5_J9_OnShotScalingScalesTheShotAndTailJustPlayed(Type type)
+    public void OnShotScalingScalesTheShotAndTailJustPlayed(Type type)
     {
         dynamic s = Game.BuildShotStates(type, d => d.UseOnShotScaling = true);
         Game.Attach(s, m_gun);
